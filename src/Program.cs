@@ -145,6 +145,7 @@ namespace VaultKeeper
             btnOpen.Click += OpenClick;
             root.Controls.Add(btnOpen, 2, 2);
             AcceptButton = btnOpen;
+            ActiveControl = txtPwd;
         }
 
         internal void OpenClick(object sender, EventArgs e)
