@@ -55,9 +55,10 @@ namespace VaultKeeper
                 "需要 VeraCrypt", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r != DialogResult.Yes) return;
             int code = VeraCryptInstaller.Install(msi, null);
-            if (code == 0 || code == 3010) VeraCryptInstaller.WaitUntilInstalled(60000);
+            bool installed = (code == 0 || code == 3010);
+            if (installed) VeraCryptInstaller.WaitUntilInstalled(60000);
             MessageBox.Show(VeraCryptInstaller.DescribeExitCode(code), "安装 VeraCrypt",
-                MessageBoxButtons.OK, (code == 0 || code == 3010) ? MessageBoxIcon.Information : MessageBoxIcon.Error);
+                MessageBoxButtons.OK, installed ? MessageBoxIcon.Information : MessageBoxIcon.Error);
         }
     }
 
@@ -79,7 +80,6 @@ namespace VaultKeeper
         private readonly List<ContainerSpec> vaults;
         internal ListView lvVaults;
         internal TextBox txtPwd;
-        internal Button btnOpen;
 
         public OpenVaultForm(List<ContainerSpec> vaults)
         {
@@ -138,7 +138,7 @@ namespace VaultKeeper
             txtPwd.UseSystemPasswordChar = true;
             root.Controls.Add(txtPwd, 1, 2);
 
-            btnOpen = new Button();
+            Button btnOpen = new Button();
             btnOpen.Text = "打开";
             btnOpen.AutoSize = true;
             btnOpen.Enabled = vaults.Count > 0;
