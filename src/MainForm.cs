@@ -2034,6 +2034,13 @@ namespace VaultKeeper
             List<ContainerSpec> newSpecs = new List<ContainerSpec>();
             HashSet<string> usedPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             HashSet<string> idsInUse = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Every reused spec's path is reserved before any new spec is created, so CreateSpec
+            // cannot hand out a path that a reused spec later in the list keeps.
+            for (int i = 0; i < selected.Count; i++)
+            {
+                if (selected[i] != null && !string.IsNullOrEmpty(selected[i].Path) && oldByPath.ContainsKey(selected[i].Path))
+                    usedPaths.Add(oldByPath[selected[i].Path].ContainerPath);
+            }
             for (int i = 0; i < selected.Count; i++)
             {
                 ScanItem item = selected[i];
@@ -2047,9 +2054,6 @@ namespace VaultKeeper
                 }
                 else
                 {
-                    // A reused spec's path is reserved before the next new spec is created, so
-                    // CreateSpec cannot hand out the same path twice.
-                    usedPaths.Add(spec.ContainerPath);
                     // Ids must be unique, because sourceBytesById is keyed by Id. A reused spec
                     // whose Id is already taken gets a fresh GUID.
                     if (idsInUse.Contains(spec.Id)) spec.Id = Guid.NewGuid().ToString("N");

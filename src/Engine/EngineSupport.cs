@@ -119,11 +119,12 @@ namespace VaultKeeper.Engine
                 {
                     process.WaitForExit();
                 }
-                if (SafeHasExited(process))
+                if (!result.TimedOut && SafeHasExited(process))
                 {
                     // The parameterless WaitForExit after exit waits for the asynchronous readers
                     // to reach end of stream, so the last output lines are captured before the
-                    // results are read.
+                    // results are read. A killed tool is not waited for: a child it started can
+                    // still hold the pipes, and that wait would never end.
                     try { process.WaitForExit(); } catch { }
                 }
                 result.ExitCode = SafeExitCode(process);

@@ -39,7 +39,7 @@ namespace VaultKeeper.Engine
         private const int ProgressMountEnd = 22;
         private const int ProgressCopyStart = 22;
         private const int ProgressCopyEnd = 82;
-        private const int ProgressVerifyStart = 80;
+        private const int ProgressVerifyStart = 82;
         private const int ProgressVerifyEnd = 88;
         private const int ProgressHashStart = 88;
         private const int ProgressHashEnd = 93;
@@ -826,7 +826,8 @@ namespace VaultKeeper.Engine
                     sess.Kill();
                     sess.WaitForExitMs(5000);
                 }
-                sess.WaitForExit();
+                // A killed VeraCrypt is not waited for: a child it started can still hold the pipes.
+                if (exited) { sess.WaitForExit(); }
                 sess.DrainLines(buf);
 
                 string reason;

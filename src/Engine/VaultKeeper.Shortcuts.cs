@@ -186,13 +186,13 @@ namespace VaultKeeper.Engine
             string tr = q + " " + modeArgument;          // "C:\..\VaultKeeper.exe" --open
             string trArg = VaultEngine.QuoteArg(tr);     // 再包一层
 
-            // /SC ONCE /ST 23:59 only gives /Create its required schedule; the task is meant to
-            // start through /Run. /F overwrites a task with the same name, so reinstalling is
+            // /SC ONCE /ST 00:00 only gives /Create its required schedule: that time has already
+            // passed today, so the task never starts by itself, only through /Run. /F overwrites a task with the same name, so reinstalling is
             // repeatable. /RL HIGHEST runs it elevated, and /IT limits it to the interactive
             // logged-on user.
             string args = "/Create /TN \"" + taskName + "\""
                 + " /TR " + trArg
-                + " /SC ONCE /ST 23:59 /RL HIGHEST /IT /F";
+                + " /SC ONCE /ST 00:00 /RL HIGHEST /IT /F";
 
             ProcResult r = Proc.Run(schtasks, args, 60000);
             if (!r.Started)

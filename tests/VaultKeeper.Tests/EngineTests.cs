@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using VaultKeeper.Engine;
 using Xunit;
@@ -137,9 +139,21 @@ namespace VaultKeeper.Tests
                 string exe = typeof(Program).Assembly.Location;
                 new ShortcutInstaller().InstallNamed(exe, Path.Combine(m.Root, "cfg", "vaults.json"), "工作资料", new TextSink());
 
-                Assert.Equal("\"" + exe + "\" --open", File.ReadAllText(Path.Combine(m.Root, "tasks", "VaultOpen_工作资料")).TrimEnd('\n'));
-                Assert.Equal("\"" + exe + "\" --close", File.ReadAllText(Path.Combine(m.Root, "tasks", "VaultClose_工作资料")).TrimEnd('\n'));
+                Assert.Equal("\"" + exe + "\" --open", File.ReadAllLines(Path.Combine(m.Root, "tasks", "VaultOpen_工作资料"))[0]);
+                Assert.Equal("\"" + exe + "\" --close", File.ReadAllLines(Path.Combine(m.Root, "tasks", "VaultClose_工作资料"))[0]);
+                // The tasks start through /Run only: their one start time has already passed today.
+                foreach (string task in Directory.GetFiles(Path.Combine(m.Root, "tasks")))
+                    Assert.True(TimeSpan.Parse(File.ReadAllLines(task)[1].Split(' ')[1]) <= DateTime.Now.TimeOfDay);
             }
+        }
+
+        [Fact]
+        public void Run_returns_at_its_timeout_while_a_child_of_the_killed_tool_holds_its_output()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            ProcResult r = Proc.Run("bash", "-c \"sleep 60 & sleep 30\"", 500);
+            Assert.True(r.TimedOut);
+            Assert.True(watch.Elapsed.TotalSeconds < 20, watch.Elapsed.ToString());
         }
     }
 }
