@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
-using System.Windows.Forms;
 using VaultKeeper.Engine;
 using Xunit;
 
 namespace VaultKeeper.Tests
 {
-    // The start's modes: --selftest, the wizard, the 打开保险箱 window, --close and the VeraCrypt install.
+    // The start's modes: --selftest, the 打开保险箱 window, --close and the VeraCrypt install.
     public class ProgramTests
     {
         [Fact]
@@ -81,32 +79,6 @@ namespace VaultKeeper.Tests
 
                 Assert.Equal(0, VeraCryptInstaller.Install(msi, null));
                 Assert.True(VeraCryptInstaller.WaitUntilInstalled(5000));
-            }
-        }
-
-        [Fact]
-        public void Wizard_plan_gives_a_new_folder_its_own_container_beside_a_kept_one_of_the_same_name()
-        {
-            using (MainForm form = new MainForm())
-            {
-                BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-                TreeView tree = (TreeView)typeof(MainForm).GetField("tvScan", flags).GetValue(form);
-                MethodInfo plan = typeof(MainForm).GetMethod("BuildPlanFromScan", flags);
-                tree.Nodes.Clear();
-                TreeNode kept = tree.Nodes.Add("Photos");
-                kept.Tag = new ScanItem { Path = "/b/Photos", Name = "Photos", IsDir = true };
-                kept.Checked = true;
-                plan.Invoke(form, null);
-
-                // Back on step 1 a folder of the same name, listed first, is checked too.
-                TreeNode added = tree.Nodes.Insert(0, "Photos");
-                added.Tag = new ScanItem { Path = "/a/Photos", Name = "Photos", IsDir = true };
-                added.Checked = true;
-                plan.Invoke(form, null);
-
-                List<ContainerSpec> specs = (List<ContainerSpec>)typeof(MainForm).GetField("specs", flags).GetValue(form);
-                Assert.Equal(2, specs.Count);
-                Assert.NotEqual(specs[0].ContainerPath, specs[1].ContainerPath);
             }
         }
     }
