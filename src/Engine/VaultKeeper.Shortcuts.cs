@@ -187,9 +187,9 @@ namespace VaultKeeper.Engine
             string trArg = VaultEngine.QuoteArg(tr);     // 再包一层
 
             // /SC ONCE /ST 00:00 only gives /Create its required schedule: that time has already
-            // passed today, so the task never starts by itself, only through /Run. /F overwrites a task with the same name, so reinstalling is
-            // repeatable. /RL HIGHEST runs it elevated, and /IT limits it to the interactive
-            // logged-on user.
+            // passed today, so the task never starts by itself, only through /Run. /F overwrites
+            // a task with the same name, so reinstalling is repeatable. /RL HIGHEST runs it
+            // elevated, and /IT limits it to the interactive logged-on user.
             string args = "/Create /TN \"" + taskName + "\""
                 + " /TR " + trArg
                 + " /SC ONCE /ST 00:00 /RL HIGHEST /IT /F";
