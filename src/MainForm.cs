@@ -2171,16 +2171,16 @@ namespace VaultKeeper
                 int r = gridPlan.Rows.Add();
                 DataGridViewRow row = gridPlan.Rows[r];
                 row.Tag = spec;
-                row.Cells[0].Value = spec.Label;
-                row.Cells[1].Value = DescribeSources(spec);
-                row.Cells[1].ToolTipText = DescribeSources(spec);
-                row.Cells[2].Value = spec.ContainerPath;
-                row.Cells[3].Value = FormatGb(spec.SizeBytes);
+                row.Cells[ColName].Value = spec.Label;
+                row.Cells[ColSources].Value = DescribeSources(spec);
+                row.Cells[ColSources].ToolTipText = DescribeSources(spec);
+                row.Cells[ColContainer].Value = spec.ContainerPath;
+                row.Cells[ColSize].Value = FormatGb(spec.SizeBytes);
                 long needed = RecommendedBytes(SourceBytes(spec));
-                row.Cells[3].ToolTipText = "推荐 " + FormatGb(needed)
+                row.Cells[ColSize].ToolTipText = "推荐 " + FormatGb(needed)
                     + " GB（源内容 × 1.05 + 32MB 余量）。双击这一格，或点下方蓝色按钮「设置选中行大小…」，可以自己选。";
-                row.Cells[4].Value = spec.DestFolder;
-                row.Cells[5].Value = "删除";
+                row.Cells[ColDest].Value = spec.DestFolder;
+                row.Cells[ColDelete].Value = "删除";
             }
         }
 
@@ -2213,9 +2213,9 @@ namespace VaultKeeper
             DataGridViewRow row = gridPlan.Rows[e.RowIndex];
             ContainerSpec spec = row.Tag as ContainerSpec;
             if (spec == null) return;
-            string containerPath = CellText(row.Cells[2]).Trim();
+            string containerPath = CellText(row.Cells[ColContainer]).Trim();
             spec.ContainerPath = containerPath;
-            string sizeText = CellText(row.Cells[3]);
+            string sizeText = CellText(row.Cells[ColSize]);
             long newBytes;
             if (IsAutoSizeText(sizeText))
             {
@@ -2228,12 +2228,12 @@ namespace VaultKeeper
             // A typed size is rounded up to a whole MiB, the same as recommended sizes.
             if (newBytes > 0) newBytes = RoundUpToMb(newBytes);
             spec.SizeBytes = newBytes;
-            spec.DestFolder = CellText(row.Cells[4]).Trim();
+            spec.DestFolder = CellText(row.Cells[ColDest]).Trim();
             // The cells are written back in normalised form. For example, "2g" is shown again as
             // "2.000".
-            row.Cells[2].Value = spec.ContainerPath;
-            row.Cells[3].Value = FormatGb(spec.SizeBytes);
-            row.Cells[4].Value = spec.DestFolder;
+            row.Cells[ColContainer].Value = spec.ContainerPath;
+            row.Cells[ColSize].Value = FormatGb(spec.SizeBytes);
+            row.Cells[ColDest].Value = spec.DestFolder;
             ValidatePlan();
             RefreshNav();
         }
@@ -2241,7 +2241,7 @@ namespace VaultKeeper
         private void GridContentClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0) return;
-            if (e.ColumnIndex != 5) return;
+            if (e.ColumnIndex != ColDelete) return;
             if (e.RowIndex >= gridPlan.Rows.Count) return;
             ContainerSpec spec = gridPlan.Rows[e.RowIndex].Tag as ContainerSpec;
             if (spec == null) return;
@@ -2681,9 +2681,9 @@ namespace VaultKeeper
                 row.DefaultCellStyle.ForeColor = bad
                     ? Color.FromArgb(150, 24, 24) : TextDark;
                 if (bad && i < rowErrorText.Count && rowErrorText[i].Length > 0)
-                    row.Cells[2].ToolTipText = rowErrorText[i];
+                    row.Cells[ColContainer].ToolTipText = rowErrorText[i];
                 else
-                    row.Cells[2].ToolTipText = "";
+                    row.Cells[ColContainer].ToolTipText = "";
             }
 
             if (errors.Count > 0)
@@ -2732,7 +2732,7 @@ namespace VaultKeeper
         private void PlanCellDoubleClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0 || e.RowIndex >= gridPlan.Rows.Count) return;
-            if (e.ColumnIndex != 3) return;
+            if (e.ColumnIndex != ColSize) return;
             OpenSizeDialog(e.RowIndex);
         }
 
@@ -2784,7 +2784,7 @@ namespace VaultKeeper
             }
             ContainerSpec spec = specs[idx];
             spec.SizeBytes = RecommendedBytes(SourceBytes(spec));
-            if (idx < gridPlan.Rows.Count) gridPlan.Rows[idx].Cells[3].Value = FormatGb(spec.SizeBytes);
+            if (idx < gridPlan.Rows.Count) gridPlan.Rows[idx].Cells[ColSize].Value = FormatGb(spec.SizeBytes);
             ValidatePlan();
             RefreshNav();
             AppendLog("已把「" + spec.Label + "」恢复成推荐大小。");
@@ -2833,7 +2833,7 @@ namespace VaultKeeper
                 if (d.ShowDialog(this) != DialogResult.OK) return;
                 spec.SizeBytes = d.SelectedBytes;
                 if (rowIndex < gridPlan.Rows.Count)
-                    gridPlan.Rows[rowIndex].Cells[3].Value = FormatGb(spec.SizeBytes);
+                    gridPlan.Rows[rowIndex].Cells[ColSize].Value = FormatGb(spec.SizeBytes);
                 ValidatePlan();
                 AppendLog("「" + spec.Label + "」的大小已设为 " + FormatGb(spec.SizeBytes) + " GB。");
                 RefreshNav();
@@ -2848,7 +2848,7 @@ namespace VaultKeeper
             {
                 ContainerSpec spec = specs[i];
                 spec.SizeBytes = RecommendedBytes(SourceBytes(spec));
-                if (i < gridPlan.Rows.Count) gridPlan.Rows[i].Cells[3].Value = FormatGb(spec.SizeBytes);
+                if (i < gridPlan.Rows.Count) gridPlan.Rows[i].Cells[ColSize].Value = FormatGb(spec.SizeBytes);
             }
             ValidatePlan();
             RefreshNav();
