@@ -302,7 +302,7 @@ namespace VaultKeeper
             return null;
         }
 
-        private void TreeBeforeExpand(object sender, System.Windows.Forms.TreeViewCancelEventArgs e)
+        private void TreeBeforeExpand(object sender, TreeViewCancelEventArgs e)
         {
             if (e.Node == null) return;
             LoadChildren(e.Node);

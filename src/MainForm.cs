@@ -361,7 +361,7 @@ namespace VaultKeeper
             btnBack.Top = top;
             btnNext.Left = right - btnNext.Width;
             btnBack.Left = (btnNext.Left - 12) - btnBack.Width;
-            lblFooterHint.Width = System.Math.Max(240, btnBack.Left - 40);
+            lblFooterHint.Width = Math.Max(240, btnBack.Left - 40);
         }
 
         // ================================================================
@@ -426,19 +426,19 @@ namespace VaultKeeper
             cboDrive.DropDownStyle = ComboBoxStyle.DropDownList;
             cboDrive.Font = UiFont(10.5F);
             cboDrive.Size = new Size(320, 30);
-            cboDrive.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            cboDrive.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             cboDrive.Margin = new Padding(0, 10, 10, 10);
             cboDrive.SelectedIndexChanged += DriveChanged;
             driveRow.Controls.Add(cboDrive, 1, 0);
 
             btnBrowse = NewButton("添加文件夹…", 168, 36, false, 10F);
-            btnBrowse.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            btnBrowse.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             btnBrowse.Margin = new Padding(0, 8, 10, 8);
             btnBrowse.Click += BrowseClick;
             driveRow.Controls.Add(btnBrowse, 2, 0);
 
             btnScan = NewButton("开始扫描", 148, 38, true, 10.5F);
-            btnScan.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            btnScan.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             btnScan.Margin = new Padding(0, 7, 0, 7);
             btnScan.Click += ScanClick;
             driveRow.Controls.Add(btnScan, 3, 0);
@@ -466,7 +466,7 @@ namespace VaultKeeper
 
             btnClearFolders = NewButton("清除已选", 108, 28, false, 9.5F);
             btnClearFolders.Visible = false;
-            btnClearFolders.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            btnClearFolders.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             btnClearFolders.Margin = new Padding(0, 2, 0, 0);
             btnClearFolders.Click += ClearFoldersClick;
             locRow.Controls.Add(btnClearFolders, 1, 0);
@@ -494,12 +494,12 @@ namespace VaultKeeper
             treeTitle.Text = "勾选要放进保险箱的内容；点开文件夹可继续选择子文件夹。";
             treeHead.Controls.Add(treeTitle, 0, 0);
             btnCheckAll = NewButton("全选", 90, 30, false, 9.5F);
-            btnCheckAll.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            btnCheckAll.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             btnCheckAll.Margin = new Padding(0, 6, 8, 0);
             btnCheckAll.Click += CheckAllClick;
             treeHead.Controls.Add(btnCheckAll, 1, 0);
             btnUncheckAll = NewButton("取消全选", 90, 30, false, 9.5F);
-            btnUncheckAll.Anchor = (AnchorStyles)(AnchorStyles.Left | AnchorStyles.Right);
+            btnUncheckAll.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             btnUncheckAll.Margin = new Padding(0, 6, 0, 0);
             btnUncheckAll.Click += UncheckAllClick;
             treeHead.Controls.Add(btnUncheckAll, 2, 0);
@@ -663,13 +663,13 @@ namespace VaultKeeper
             actions.Controls.Add(lblPlanMsg, 0, 0);
 
             Button bSel = NewButton("设置选中行大小…", 180, 32, true, 9.5F);
-            bSel.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Right);
+            bSel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             bSel.Margin = new Padding(0, 6, 10, 0);
             bSel.Click += SetSelectedSizeClick;
             actions.Controls.Add(bSel, 1, 0);
 
             Button bAll = NewButton("全部按推荐重设大小", 198, 32, false, 9.5F);
-            bAll.Anchor = (AnchorStyles)(AnchorStyles.Top | AnchorStyles.Right);
+            bAll.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             bAll.Margin = new Padding(0, 6, 0, 0);
             bAll.Click += ResetAllSizesClick;
             actions.Controls.Add(bAll, 2, 0);
@@ -2393,7 +2393,7 @@ namespace VaultKeeper
         private static long RecommendedBytes(long sourceBytes)
         {
             if (sourceBytes < 0) sourceBytes = 0;
-            double calc = sourceBytes * 1.05 + (double)MinContainerBytes;
+            double calc = sourceBytes * 1.05 + MinContainerBytes;
             long result = (long)Math.Ceiling(calc);
             result = RoundUpToMb(result);
             if (result < MinContainerBytes) result = MinContainerBytes;

@@ -128,9 +128,9 @@ namespace VaultKeeper
             numCustom.Size = new Size(130, 28);
             numCustom.Font = MakeFont(10.5f, FontStyle.Regular);
             numCustom.DecimalPlaces = 2;
-            numCustom.Minimum = new decimal(3, 0, 0, false, 2); // 0.03 GB
-            numCustom.Maximum = new decimal(8000);
-            numCustom.Increment = new decimal(5, 0, 0, false, 1); // 0.5 GB
+            numCustom.Minimum = 0.03m; // 0.03 GB
+            numCustom.Maximum = 8000m;
+            numCustom.Increment = 0.5m; // 0.5 GB
             numCustom.ThousandsSeparator = true;
             numCustom.ValueChanged += SelectionChanged;
             box.Controls.Add(numCustom);
@@ -262,7 +262,7 @@ namespace VaultKeeper
             // The recommended size is the source plus 5% plus 32 MB of headroom. For a 10 GB
             // source that is 10240 × 1.05 + 32 = 10784 MB. For an empty source it is exactly 32
             // MB.
-            double want = (double)sourceBytes * 1.05 + 32.0 * MB;
+            double want = sourceBytes * 1.05 + 32.0 * MB;
             long size = (long)Math.Ceiling(want);
             size = RoundMb(size);
             if (size < MinContainerBytes) size = MinContainerBytes;
@@ -273,7 +273,7 @@ namespace VaultKeeper
         {
             // This is a plain multiple of the source with no fixed headroom. A 10 GB source gives
             // 15 GB at ×1.5 and 20 GB at ×2. An empty source falls back to the 32 MB floor.
-            double want = (double)sourceBytes * factor;
+            double want = sourceBytes * factor;
             long size = (long)Math.Ceiling(want);
             size = RoundMb(size);
             if (size < MinContainerBytes) size = MinContainerBytes;
@@ -299,7 +299,7 @@ namespace VaultKeeper
             rbCustom.Checked = true;
             // The custom box is limited to 0.03 to 8000 GB with two decimals, so an existing size
             // outside that range is clamped before it is shown.
-            decimal gbv = (decimal)((double)currentBytes / GB);
+            decimal gbv = (decimal)(currentBytes / GB);
             if (gbv < numCustom.Minimum) gbv = numCustom.Minimum;
             if (gbv > numCustom.Maximum) gbv = numCustom.Maximum;
             numCustom.Value = Math.Round(gbv, 2);

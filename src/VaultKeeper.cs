@@ -20,22 +20,22 @@ namespace VaultKeeper
             // invariant culture. For example, 1610612736 bytes is shown as "1.5 GB".
             if (bytes >= 1099511627776L)
             {
-                double tb = (double)bytes / 1099511627776.0;
+                double tb = bytes / 1099511627776.0;
                 return tb.ToString("0.0", CultureInfo.InvariantCulture) + " TB";
             }
             if (bytes >= 1073741824L)
             {
-                double gb = (double)bytes / GB;
+                double gb = bytes / GB;
                 return gb.ToString("0.0", CultureInfo.InvariantCulture) + " GB";
             }
-            if (bytes >= 1048576L)
+            if (bytes >= MB)
             {
                 double mb = (double)bytes / MB;
                 return mb.ToString("0.0", CultureInfo.InvariantCulture) + " MB";
             }
             if (bytes >= 1024L)
             {
-                double kb = (double)bytes / 1024.0;
+                double kb = bytes / 1024.0;
                 return kb.ToString("0.0", CultureInfo.InvariantCulture) + " KB";
             }
             return bytes.ToString(CultureInfo.InvariantCulture) + " B";

@@ -127,7 +127,7 @@ namespace VaultKeeper.Engine
             // 再读文件自身的版本号。
             try
             {
-                System.Diagnostics.FileVersionInfo fvi = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+                FileVersionInfo fvi = FileVersionInfo.GetVersionInfo(path);
                 if (!string.IsNullOrEmpty(fvi.FileVersion))
                 {
                     // Only the text before the first space is parsed, in case the version string
