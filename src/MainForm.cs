@@ -1293,8 +1293,7 @@ namespace VaultKeeper
             if (btnInstall != null && btnInstall.Visible)
                 StylePrimaryState(btnInstall, btnInstall.Enabled);
 
-            string hint = CurrentHint();
-            lblFooterHint.Text = hint;
+            lblFooterHint.Text = CurrentHint();
             lblFooterHint.ForeColor = HintError() ? DangerRed : TextGray;
         }
 

@@ -150,8 +150,7 @@ namespace VaultKeeper.Engine
             }
 
             long totalSrcBytes = 0;
-            int j;
-            for (j = 0; j < jobs.Count; j++) { totalSrcBytes += jobs[j].SourceBytes; }
+            for (int j = 0; j < jobs.Count; j++) { totalSrcBytes += jobs[j].SourceBytes; }
             // Headroom is 2% of the source size, but never less than 32 MiB. For example, 10 GiB
             // of source needs 10 GiB + about 205 MiB; 1 GiB needs 1 GiB + 32 MiB, because its 2%
             // (about 20 MiB) is below the floor.
@@ -928,8 +927,7 @@ namespace VaultKeeper.Engine
         private bool CopySources(List<CopyJob> jobs, IEngineSink sink, int progressStart, int progressEnd)
         {
             long total = 0;
-            int k;
-            for (k = 0; k < jobs.Count; k++) { total += jobs[k].SourceBytes; }
+            for (int k = 0; k < jobs.Count; k++) { total += jobs[k].SourceBytes; }
             long done = 0;
 
             for (int i = 0; i < jobs.Count; i++)

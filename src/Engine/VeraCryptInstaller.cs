@@ -220,7 +220,6 @@ namespace VaultKeeper.Engine
                 psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
 
-
                 using (Process p = Process.Start(psi))
                 {
                     if (p == null)
@@ -239,8 +238,7 @@ namespace VaultKeeper.Engine
                         try { p.WaitForExit(5000); } catch { }
                         return -1;
                     }
-                    int code = p.ExitCode;
-                    return code;
+                    return p.ExitCode;
                 }
             }
             catch
