@@ -10,7 +10,7 @@ using System.Threading;
 
 namespace VaultKeeper.Engine
 {
-    // 引擎实现：独立的迁移执行器（处理关键步骤 5–8）。
+    // 引擎实现：独立的迁移执行器。
     // 安全不变量：在目标容器内全部数据被校验无误之前，绝不删除任何源数据；
     //   任一步骤失败都只删垃圾容器，从不动本该保留的原文件或旧箱。
     public class VaultEngine : IVaultEngine

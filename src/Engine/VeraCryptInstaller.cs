@@ -8,7 +8,7 @@ using System.Threading;
 namespace VaultKeeper.Engine
 {
     // =========================================================
-    // VeraCrypt 自身的安装 / 检测（方案 A）
+    // VeraCrypt 自身的安装 / 检测
     //   这里只管「VeraCrypt 软件本身」：有没有装、找不找得到安装包、怎么装。
     // =========================================================
     public static class VeraCryptInstaller
